@@ -55,16 +55,8 @@ public class Vessel : MonoBehaviour
 public enum KSPActionGroup
 {
 	None = 0,
-	Stage = 1 << 0,
-	Gear = 1 << 1,
-	Light = 1 << 2,
 	RCS = 1 << 3,
-	SAS = 1 << 4,
-	Brakes = 1 << 5,
-	Abort = 1 << 6,
-	Custom01 = 1 << 7,
-	Custom02 = 1 << 8,
-	Custom03 = 1 << 9
+	SAS = 1 << 4
 }
 
 /// <summary>Which of a vessel's action groups are on.</summary>
@@ -98,9 +90,8 @@ public enum DiscoveryLevels
 	Name = 1 << 1,
 	StateVectors = 1 << 2,
 	Appearance = 1 << 3,
-	// Fully known but nobody's; Owned adds ownership on top.
-	Unowned = Presence | Name | StateVectors | Appearance,
-	Owned = Unowned | 1 << 4
+	// Fully known but nobody's.
+	Unowned = Presence | Name | StateVectors | Appearance
 }
 
 /// <summary>A vessel's tracking-station record.</summary>

@@ -19,16 +19,12 @@ namespace UnityEngine
 
 		public static Color color { get; set; } = new Color(1f, 1f, 1f);
 
-		public static void Box(Rect position, string text) => Record(text);
-
-		public static void Label(Rect position, string text) => Record(text);
-
-		public static void DrawTexture(Rect position, Texture image) { }
-
-		private static void Record(string text)
+		public static void Label(Rect position, string text)
 		{
 			if (!string.IsNullOrEmpty(text))
 				FrameText.Add(text);
 		}
+
+		public static void DrawTexture(Rect position, Texture image) { }
 	}
 }

@@ -21,11 +21,9 @@ namespace UnityEngine
 
 		public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
 
-		public static Vector3 zero => new Vector3(0f, 0f, 0f);
 		public static Vector3 one => new Vector3(1f, 1f, 1f);
 
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-		public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
 		public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 
 		// Invariant culture, so the host prints the same on any machine.
@@ -119,9 +117,6 @@ namespace UnityEngine
 		private const int STEPS = 1 << 24;
 
 		private static System.Random m_random = new System.Random();
-
-		/// <summary>Restarts the sequence, so a test can repeat a run.</summary>
-		public static void InitState(int seed) => m_random = new System.Random(seed);
 
 		/// <summary>0 to 1, both included.</summary>
 		public static float value => m_random.Next(STEPS + 1) / (float)STEPS;

@@ -32,8 +32,6 @@ namespace UnityEngine
 
 		public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
 
-		public Color GetPixel(int x, int y) => m_pixels[y * width + x];
-
 		// Unity uploads the pixels to the GPU here; there is no GPU in the stand-in.
 		public void Apply() { }
 	}

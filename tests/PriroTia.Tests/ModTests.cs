@@ -40,7 +40,8 @@ namespace PriroTia.Tests
 		public void LinkCarriesRequestsAnswersAndStateReports()
 		{
 			using var s = new Session();
-			Assert.Equal("PLAYING", (string)s.Next(m => (string)m["type"] == "gameUpdate")["state"]);
+			// Frames with no game time, so no heartbeat: the report comes from the connect.
+			Assert.Equal("PLAYING", (string)s.Next(m => (string)m["type"] == "gameUpdate", 0f)["state"]);
 			s.Expect("Success", "bailout");
 			Assert.Contains("PriroTia connected", ScreenMessages.Posted);
 			Assert.Contains("Alice sent Bailout Package", ScreenMessages.Posted);
