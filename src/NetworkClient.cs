@@ -17,10 +17,10 @@ namespace PriroTia
 	public class NetworkClient : IDisposable
 	{
 		// The app listens on loopback only; the stand-in app uses the same port.
-		private const int    PORT             = 43384;
-		private const string APP_PROCESS_NAME = "PriroTia";
-		private const int    RETRY_MILLISECONDS = 3000;
-		private const int    CLOSE_MILLISECONDS = 1000;
+		private const int    PORT                 = 43384;
+		private const string APP_PROCESS_NAME     = "PriroTia";
+		private const int    RETRY_MILLISECONDS   = 3000;
+		private const int    CLOSE_MILLISECONDS   = 1000;
 		private const int    RECEIVE_BUFFER_BYTES = 8192;
 
 		private static readonly Uri SERVER_URI = new Uri($"ws://127.0.0.1:{PORT}/");
