@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -123,6 +124,25 @@ namespace PriroTia.Tests
 			s.Host.Frame();
 			Assert.Contains("PriroTia: connected", s.Host.OverlayText);
 			Assert.Contains("Mun Gravity: 30s", s.Host.OverlayText);
+		}
+
+		[Fact]
+		public void OverlaySaysConnectingWhileTheAppIsFoundButNotListening()
+		{
+			// Any process whose name holds PriroTia counts as the app; this one never listens.
+			var sleeper = Path.Combine(Directory.CreateTempSubdirectory().FullName, "PriroTiaSleep");
+			File.Copy("/bin/sleep", sleeper);
+			var app = Process.Start(sleeper, "60");
+			try
+			{
+				using var s = new Session("ShowConnectionIndicator = True\n", false);
+				s.Until(() => s.Host.OverlayText.Contains("PriroTia: connecting..."));
+			}
+			finally
+			{
+				app.Kill();
+				app.WaitForExit();
+			}
 		}
 
 		[Fact]
