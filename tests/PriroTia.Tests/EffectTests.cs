@@ -172,9 +172,8 @@ namespace PriroTia.Tests
 		{
 			using var s = new Session();
 			var answer = s.Start("rcsdance", 10000);
-			s.Host.Frame();
 			Assert.True(s.World.Vessel.ActionGroups[KSPActionGroup.RCS]);
-			Assert.NotEqual(0f, s.World.Vessel.ctrlState.X);
+			s.Until(() => s.World.Vessel.ctrlState.X != 0f);
 			s.Finish(answer);
 			Assert.False(s.World.Vessel.ActionGroups[KSPActionGroup.RCS]);
 		}

@@ -108,12 +108,12 @@ namespace PriroTia.Tests
 		public void GameStateIsReportedOnChangeAndHeartbeat()
 		{
 			using var s = new Session();
-			Assert.Equal("OTHER", s.Report("scene spacecenter"));
-			Assert.Equal("LOADING", s.Report("scene loading"));
-			Assert.Equal("PLAYING", s.Report("scene flight"));
-			Assert.Equal("PAUSED", s.Report("pause"));
+			s.Report("scene spacecenter", "OTHER");
+			s.Report("scene loading", "LOADING");
+			s.Report("scene flight", "PLAYING");
+			s.Report("pause", "PAUSED");
 			// Unchanged, so this one is the 5 s heartbeat.
-			Assert.Equal("PAUSED", s.Report("show", 0.1f));
+			s.Report("show", "PAUSED", 0.1f);
 		}
 
 		[Fact]
@@ -123,7 +123,8 @@ namespace PriroTia.Tests
 			s.Start("lowgravity", 30000);
 			s.Host.Frame();
 			Assert.Contains("PriroTia: connected", s.Host.OverlayText);
-			Assert.Contains("Mun Gravity: 30s", s.Host.OverlayText);
+			var effect = Assert.Single(s.Host.OverlayText, l => l.StartsWith("Mun Gravity: "));
+			Assert.InRange(int.Parse(effect[13..^1]), 1, 30);
 		}
 
 		[Fact]

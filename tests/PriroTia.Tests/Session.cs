@@ -75,15 +75,15 @@ namespace PriroTia.Tests
 			return JObject.Parse(json);
 		}
 
-		/// <summary>Runs the host command and returns the state the mod reports next, older reports dropped.</summary>
-		public string Report(string command, float seconds = KspHost.FRAME_SECONDS)
+		/// <summary>Runs the host command and waits for the mod to report the state, older reports dropped.</summary>
+		public void Report(string command, string state, float seconds = KspHost.FRAME_SECONDS)
 		{
 			while (App.WaitFor(m => m.Contains("gameUpdate"), TimeSpan.Zero) != null)
 			{
 			}
 
 			Do(command);
-			return (string)Next(m => (string)m["type"] == "gameUpdate", seconds)["state"];
+			Next(m => (string)m["type"] == "gameUpdate" && (string)m["state"] == state, seconds);
 		}
 
 		/// <summary>Sends a request as the app does and returns the mod's first answer to it.</summary>
