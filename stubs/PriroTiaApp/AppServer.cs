@@ -60,19 +60,6 @@ namespace PriroTia.App
 			}
 		}
 
-		/// <summary>
-		/// Messages received from the mod and not yet taken by <see cref="WaitFor"/>, oldest first
-		/// (a copy).
-		/// </summary>
-		public IReadOnlyList<string> Received
-		{
-			get
-			{
-				lock (m_receivedLock)
-					return m_received.ToArray();
-			}
-		}
-
 		/// <summary>Starts listening and accepting connections in the background.</summary>
 		public void Start()
 		{
