@@ -112,7 +112,7 @@ namespace PriroTia
 
         private static void Enqueue(string text, ArchiveStyle? archive = null)
         {
-            float duration = PriroTiaMod.Instance?.Settings.MessageDuration.Value ?? 3f;
+            float duration = PriroTiaMod.Instance?.Settings?.MessageDuration.Value ?? 3f;
 
             lock (m_lock)
             {

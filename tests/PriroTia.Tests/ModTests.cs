@@ -13,9 +13,15 @@ namespace PriroTia.Tests
 		[Fact]
 		public void StartupLoadsEveryEffect()
 		{
-			using var s = new Session("", false);
+			// A post made while the settings are still being read is queued all the same.
+			using var s = new Session("", false, text =>
+			{
+				if (text.Contains("Loaded settings overrides")) ScreenNotifier.Post("Posted during start-up");
+			});
 			Assert.Equal(30, s.Mod.EffectLoader.Effects.Count);
 			Assert.Contains("[PriroTia] PriroTia initialized with 30 effects.", s.Log);
+			s.Host.Frame();
+			Assert.Contains("Posted during start-up", ScreenMessages.Posted);
 		}
 
 		[Fact]

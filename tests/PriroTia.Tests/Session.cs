@@ -28,13 +28,18 @@ namespace PriroTia.Tests
 		// Filled from the link thread as well as the frames.
 		public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
 
-		public Session(string settings = ALWAYS_CONNECT, bool connect = true)
+		/// <param name="onLog">Also hears each log line, from the mod's start-up on.</param>
+		public Session(string settings = ALWAYS_CONNECT, bool connect = true, Action<string> onLog = null)
 		{
 			var folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "GameData", "PriroTia");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "settings.cfg"), settings);
 			KSPUtil.ApplicationRootPath = Path.GetDirectoryName(Path.GetDirectoryName(folder));
-			Application.logMessageReceived = (text, _, _) => Log.Enqueue(text);
+			Application.logMessageReceived = (text, _, _) =>
+			{
+				Log.Enqueue(text);
+				onLog?.Invoke(text);
+			};
 
 			if (connect) App.Start();
 			Host = new KspHost(typeof(PriroTiaMod).Assembly);
