@@ -25,6 +25,8 @@ public class JebTakesControl : Effect
 
     private bool m_priorSas;
 
+    private float m_priorThrottle;
+
     private Vessel m_vessel;
 
     private float m_aimTimer;
@@ -61,14 +63,16 @@ public class JebTakesControl : Effect
 
 
 
-            // Saves the SAS state before forcing it off, so Stop can put it back through the
-            // cleanup key.
+            // Saves the SAS state and throttle before forcing them, so Stop can put them back
+            // through the cleanup key.
             m_priorSas = m_vessel.ActionGroups[KSPActionGroup.SAS];
+
+            m_priorThrottle = m_vessel.ctrlState.mainThrottle;
 
             Vessel captured = m_vessel;
 
             // The cleanup targets the vessel captured at Start, even if the active vessel changes
-            // later. It reads m_priorSas when it runs, not when it is registered.
+            // later. It reads m_priorSas and m_priorThrottle when it runs, not when it is registered.
             EffectCleanup.Register(CLEANUP_KEY, () =>
 
             {
@@ -78,6 +82,8 @@ public class JebTakesControl : Effect
                 {
 
                     captured.ActionGroups.SetGroup(KSPActionGroup.SAS, m_priorSas);
+
+                    captured.ctrlState.mainThrottle = m_priorThrottle;
 
                 }
 

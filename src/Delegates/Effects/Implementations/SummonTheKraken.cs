@@ -16,6 +16,12 @@ public class SummonTheKraken : Effect
 
 {
 
+    private Vessel m_vessel;
+
+    private float m_priorThrottle;
+
+
+
     public SummonTheKraken(PriroTiaMod mod, NetworkClient client) : base(mod, client) { }
 
 
@@ -38,8 +44,12 @@ public class SummonTheKraken : Effect
 
 
 
-            // Nothing is started here; the shaking happens only in Tick, which this class keeps
-            // running until the effect is ended elsewhere.
+            // The shaking happens only in Tick; the throttle it scrambles is saved here so Stop
+            // can hand it back.
+            m_vessel = KSP.ActiveVessel;
+
+            m_priorThrottle = m_vessel.ctrlState.mainThrottle;
+
             Mod.ShowGameUiMessage("The Kraken has been summoned!");
 
 
@@ -115,6 +125,27 @@ public class SummonTheKraken : Effect
 
 
         return null;
+
+    }
+
+
+
+
+    public override EffectResponse Stop(EffectRequest request)
+
+    {
+
+        if (m_vessel != null)
+
+        {
+
+            m_vessel.ctrlState.mainThrottle = m_priorThrottle;
+
+        }
+
+
+
+        return EffectResponse.Finished(request.id);
 
     }
 
