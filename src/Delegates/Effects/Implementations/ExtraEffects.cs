@@ -104,7 +104,7 @@ namespace PriroTia.Delegates.Effects.Implementations
         {
             // Runs the restore registered in Start.
             EffectCleanup.Complete(CLEANUP_KEY);
-            return EffectResponse.Finished(request.id, null);
+            return EffectResponse.Finished(request.id);
         }
 
         private static void SetWarp(int index)

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PriroTia.Delegates.Effects.Implementations
 {
-	[EffectAttribute("randthrust", 15f, new[] { "randthrust", "jebtakescontrol" })]
+	[Effect("randthrust", 15f, "randthrust", "jebtakescontrol")]
 	public class ThrottleGremlins : Effect
 	{
 		private const string CLEANUP_KEY = "throttle_gremlins";
@@ -54,7 +54,7 @@ namespace PriroTia.Delegates.Effects.Implementations
 		public override EffectResponse Stop(EffectRequest request)
 		{
 			EffectCleanup.Complete(CLEANUP_KEY);
-			return EffectResponse.Finished(request.id, null);
+			return EffectResponse.Finished(request.id);
 		}
 
 		private void Scramble()
