@@ -204,7 +204,7 @@ public class VipSpacewalk : ViewerKerbalEffect
 
 
 
-            if (ViewerKerbalEffect.Roster == null)
+            if (Roster == null)
 
             {
 
@@ -247,7 +247,7 @@ public class VipSpacewalk : ViewerKerbalEffect
 
 
 
-            ProtoCrewMember pcm = ViewerKerbalEffect.CreateViewerKerbal(request, ProtoCrewMember.KerbalType.Crew);
+            ProtoCrewMember pcm = CreateViewerKerbal(request, ProtoCrewMember.KerbalType.Crew);
 
             // The roster entry comes first. Every later failure path removes it again.
             if (!AddToRoster(pcm))
@@ -418,7 +418,7 @@ public class Stowaway : ViewerKerbalEffect
 
 
 
-            if (ViewerKerbalEffect.Roster == null)
+            if (Roster == null)
 
             {
 
@@ -444,7 +444,7 @@ public class Stowaway : ViewerKerbalEffect
 
 
 
-            ProtoCrewMember pcm = ViewerKerbalEffect.CreateViewerKerbal(request, ProtoCrewMember.KerbalType.Crew);
+            ProtoCrewMember pcm = CreateViewerKerbal(request, ProtoCrewMember.KerbalType.Crew);
 
             if (!AddToRoster(pcm))
 
@@ -532,7 +532,7 @@ public class JoinTheSpaceProgram : ViewerKerbalEffect
 
         {
 
-            if (ViewerKerbalEffect.Roster == null)
+            if (Roster == null)
 
             {
 
@@ -543,7 +543,7 @@ public class JoinTheSpaceProgram : ViewerKerbalEffect
 
 
             // An applicant only needs a loaded save, not a flight scene or a seat.
-            ProtoCrewMember pcm = ViewerKerbalEffect.CreateViewerKerbal(request, ProtoCrewMember.KerbalType.Applicant);
+            ProtoCrewMember pcm = CreateViewerKerbal(request, ProtoCrewMember.KerbalType.Applicant);
 
             if (!AddToRoster(pcm))
 
